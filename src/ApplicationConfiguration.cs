@@ -13,7 +13,7 @@ internal static class ApplicationConfiguration
         Application.EnableVisualStyles();
         // Uses the safer default text-rendering behavior for WinForms controls.
         Application.SetCompatibleTextRenderingDefault(false);
-        // Lets Windows Forms scale correctly on high-DPI displays.
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // Windows Forms scales correctly on high-DPI displays through app.manifest, since
+        // SetHighDpiMode does not exist on .NET Framework.
     }
 }

@@ -245,7 +245,7 @@ public sealed class Bible : IDisposable
         var words = new List<string>();
         var corrected = new List<(string Was, string Word)>();
         // Distinct is applied before correction, so two spellings can correct to the same word.
-        foreach (var w in WordPattern.Matches(text.ToLowerInvariant()).Select(m => m.Value).Distinct().Take(12))
+        foreach (var w in WordPattern.Matches(text.ToLowerInvariant()).Cast<Match>().Select(m => m.Value).Distinct().Take(12))
         {
             var fixedWord = Correct(tr, w);
             // A word that cannot be corrected is recorded with a null replacement and dropped from

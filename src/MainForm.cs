@@ -598,9 +598,9 @@ public sealed class MainForm : Form
             MatchKind.SomeWords => "No verse has all of your words, so these have some of them, closest matches first.",
             _ => "",
         };
-        string changes = string.Join(" ", result.Corrections.Select(c => c.Corrected == null
-            ? $"\"{c.Word}\" is not in this translation, so it was left out."
-            : $"\"{c.Word}\" is not in this translation, so I searched for \"{c.Corrected}\" instead."));
+        string changes = string.Join(" ", result.Corrections.Select(c => c.Right == null
+            ? $"\"{c.Wrong}\" is not in this translation, so it was left out."
+            : $"\"{c.Wrong}\" is not in this translation, so I searched for \"{c.Right}\" instead."));
 
         _resultsLabel.Text = $"Res&ults: {results} for \"{query}\"";
         _results.AccessibleName = "Results, " + results + " for " + query;

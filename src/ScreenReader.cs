@@ -55,6 +55,16 @@ public static class ScreenReader
 
         try
         {
+            // A local function is compiled apart from Speak, so where the UI Automation types are
+            // missing (Mono) the failure is thrown inside this try instead of at Speak's caller.
+            Notify();
+        }
+        catch (Exception)
+        {
+            // No UIA client at all - nothing to do.
+        }
+
+        void Notify() =>
             // ImportantMostRecent lets an interrupting announcement replace pending ones. All
             // queues every announcement.
             target.AccessibilityObject.RaiseAutomationNotification(
@@ -63,11 +73,6 @@ public static class ScreenReader
                     ? AutomationNotificationProcessing.ImportantMostRecent
                     : AutomationNotificationProcessing.All,
                 text);
-        }
-        catch (Exception)
-        {
-            // No UIA client at all - nothing to do.
-        }
     }
 
     private static bool TrySpeakJaws(string text, bool interrupt)

@@ -9,7 +9,8 @@ internal static class UpdateErrors
     /// </summary>
     public static string Friendly(Exception ex) => ex switch
     {
-        HttpRequestException { StatusCode: System.Net.HttpStatusCode.NotFound } =>
+        // .NET Framework's HttpRequestException has no StatusCode; the code is in its message.
+        HttpRequestException { Message: var m } when m.Contains("404") =>
             "The update isn't on the website yet. Try again later.",
         HttpRequestException =>
             "TalkBible couldn't reach nordatia.example. Check your internet connection and try again.",

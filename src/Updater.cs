@@ -48,6 +48,10 @@ public static class Updater
     /// <summary>Host TalkBible is willing to fetch an update from.</summary>
     private const string TrustedHost = "nordatia.example";
 
+    /// <summary>The running version.</summary>
+    public static Version Current { get; } = Normalize(
+        Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0));
+
     /// <summary>
     /// One client for the whole process, reused for both the manifest and the download.
     /// </summary>
@@ -62,10 +66,6 @@ public static class Updater
     }
 
     public static string CurrentDisplay => Display(Current);
-
-    /// <summary>The running version.</summary>
-    public static Version Current { get; } = Normalize(
-        Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0));
 
     /// <summary>Tolerant version parsing: "v1.2" -> 1.2.0.0.</summary>
     public static Version Parse(string s)
@@ -152,8 +152,8 @@ public static class Updater
         // Content-Length comes first, then the manifest size. If both are 0, no progress is
         // reported.
         long total = resp.Content.Headers.ContentLength ?? info.Size;
-        await using var src = await resp.Content.ReadAsStreamAsync(ct);
-        await using var dst = File.Create(path);
+        using var src = await resp.Content.ReadAsStreamAsync(ct);
+        using var dst = File.Create(path);
         // Hashes the same bytes as they are written, so the file never has to be read back.
         using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 
