@@ -1,10 +1,15 @@
 #!/usr/bin/env bash
-# Builds TalkBible and its tests, then runs them under Mono on a virtual display, in a HOME of
-# their own. The update tests need the stand-in website (stubs/start.sh) running.
+# Builds TalkBible and its tests, then runs them under Mono on a virtual display with a window
+# manager, in a HOME of their own. The update tests need the stand-in website (stubs/start.sh).
 set -euo pipefail
 cd "$(dirname "$0")/TalkBible.Tests"
 dotnet build -nologo -v q
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net462/xunit.console.exe"
-export HOME="$(mktemp -d)" MONO_IOMAP=all
+export HOME="$(mktemp -d)"
 cd bin/Debug/net48
-xvfb-run -a mono "$runner" TalkBible.Tests.dll -parallel none -noshadow "$@"
+status=0
+xvfb-run -a sh -c 'openbox >/dev/null 2>&1 & exec mono "$0" TalkBible.Tests.dll -parallel none -noshadow' "$runner" \
+  | tee "$HOME/run.log" || status=$?
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$HOME/run.log" |
+  while read -r total errors failed skipped; do echo "$((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"; done
+exit $status

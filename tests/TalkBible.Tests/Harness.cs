@@ -3,9 +3,8 @@ using System.Reflection;
 namespace TalkBible;
 
 /// <summary>
-/// Runs the program's windows as Program.Main joins them, each test on a thread of its own (so
-/// Application.Exit ends only that test) with a settings folder of its own, and answers the modal
-/// windows that open on the way.
+/// Runs the program's windows as Program.Main joins them, each test with a settings folder of its
+/// own, and answers the modal windows that open on the way.
 /// </summary>
 static class Harness
 {
@@ -19,13 +18,32 @@ static class Harness
         saved?.Save();
     }
 
+    /// <summary>
+    /// One thread runs every window: Mono's WindowsFormsSynchronizationContext posts to the thread
+    /// that made its first window, so awaits in the program come back only there.
+    /// </summary>
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = StartUi();
+
+    static System.Collections.Concurrent.BlockingCollection<Action> StartUi()
+    {
+        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var t = new Thread(() => { foreach (var a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        return work;
+    }
+
     public static void OnUi(Action act)
     {
         Exception failed = null;
-        var t = new Thread(() => { try { act(); } catch (Exception ex) { failed = ex; } });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
+        {
+            try { act(); }
+            catch (Exception ex) { failed = ex; }
+            finally { done.Set(); }
+        });
+        done.Wait();
         if (failed != null) throw new Exception(failed.Message, failed);
     }
 
@@ -45,7 +63,9 @@ static class Harness
         {
             Answering(() =>
             {
+                // The update offer is a dialog only while the window is in front.
                 form.Show();
+                form.Activate();
                 Idle(200);
                 act(form);
             }, answer ?? (_ => { }), seen);
