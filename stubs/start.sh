@@ -22,9 +22,12 @@ cat > "$downloads/talkbible-update.json" <<JSON
 JSON
 
 grep -q " nordatia.example" /etc/hosts || echo "127.0.0.1 nordatia.example www.nordatia.example" >> /etc/hosts
-openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=nordatia.example \
-  -addext "subjectAltName=DNS:nordatia.example,DNS:www.nordatia.example" \
-  -keyout "$here/site.key" -out "$here/site.crt" 2>/dev/null
-cp "$here/site.crt" /usr/local/share/ca-certificates/nordatia-example.crt
-update-ca-certificates --fresh >/dev/null 2>&1
-exec python3 "$here/website.py" "$site" "$here/site.crt" "$here/site.key"
+# The certificate is made once and kept: Mono's store, which update-ca-certificates fills, keeps
+# the first certificate it was given for a name.
+crt=/usr/local/share/ca-certificates/nordatia-example.crt key=/etc/ssl/private/nordatia-example.key
+if [ ! -s "$crt" ] || [ ! -s "$key" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=nordatia.example \
+    -addext "subjectAltName=DNS:nordatia.example,DNS:www.nordatia.example" -keyout "$key" -out "$crt" 2>/dev/null
+  update-ca-certificates >/dev/null 2>&1
+fi
+exec python3 "$here/website.py" "$site" "$crt" "$key"
