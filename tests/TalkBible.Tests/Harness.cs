@@ -68,7 +68,7 @@ static class Harness
                 form.Activate();
                 Idle(200);
                 act(form);
-            }, answer ?? (_ => { }), seen);
+            }, answer ?? (f => f.Close()), seen);
         }
         finally { form.Close(); }
     }

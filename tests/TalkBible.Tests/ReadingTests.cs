@@ -17,7 +17,11 @@ public class ReadingTests
             using var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) =>
             {
-                if (Application.OpenForms.OfType<MainForm>().FirstOrDefault() is { } f) { title = f.Text; f.Close(); }
+                foreach (var f in Application.OpenForms.Cast<Form>().Reverse().ToArray())
+                {
+                    title ??= f.Text;
+                    f.Close();
+                }
             };
             timer.Start();
             main.Invoke(null, null);
