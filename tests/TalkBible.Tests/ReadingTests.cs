@@ -133,21 +133,25 @@ public class ReadingTests
         Assert.EndsWith("(Ruth 1:2, KJV)", Clipboard.GetText());
     });
 
-    [Fact]
-    public void HelpWindowsListTheKeysTheTranslationsAndTheVersion()
+    static string HelpWindow(Action<MainForm> open)
     {
         var seen = new List<string>();
-        WithForm(form =>
-        {
-            Press(form, Keys.F1);
-            Menu(form, "About these translations");
-            Menu(form, "About TalkBible");
-        }, answer: f => f.Close(), seen: seen);
-        Assert.Equal(3, seen.Count);
-        Assert.StartsWith("Keyboard keys - TalkBible: Choosing a passage", seen[0]);
-        Assert.Contains("King James Version (KJV), 1769. Public domain.\r\nWorld English Bible (WEB), 2015. Public domain.", seen[1]);
-        Assert.StartsWith($"About TalkBible: TalkBible {Updater.CurrentDisplay}\r\n", seen[2]);
+        WithForm(open, answer: f => f.Close(), seen: seen);
+        return Assert.Single(seen);
     }
+
+    [Fact]
+    public void F1ShowsTheKeyboardKeys() =>
+        Assert.StartsWith("Keyboard keys - TalkBible: Choosing a passage", HelpWindow(form => Press(form, Keys.F1)));
+
+    [Fact]
+    public void AboutTheseTranslationsListsEachWithYearAndLicence() =>
+        Assert.Contains("King James Version (KJV), 1769. Public domain.\r\nWorld English Bible (WEB), 2015. Public domain.",
+            HelpWindow(form => Menu(form, "About these translations")));
+
+    [Fact]
+    public void AboutTalkBibleShowsTheRunningVersion() =>
+        Assert.StartsWith($"About TalkBible: TalkBible {Updater.CurrentDisplay}\r\n", HelpWindow(form => Menu(form, "About TalkBible")));
 
     [Fact]
     public void TheNextStartReopensTheLastPassage() => WithForm(form =>
