@@ -164,7 +164,6 @@ public class ReadingTests
     [Fact]
     public void EnterAndEscapeMoveAsTheKeysTextSays() => WithForm(form =>
     {
-        form.Activate();
         Press(form, Keys.Control | Keys.P);
         Assert.Equal(Named<TextBox>(form, "Genesis 1, King James Version"), form.ActiveControl);
         Press(form, Keys.Escape);

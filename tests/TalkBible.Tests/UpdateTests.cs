@@ -14,13 +14,14 @@ public class UpdateTests
     const string SetupUrl = "https://nordatia.example/downloads/TalkBible-Setup-1.1.exe";
     static readonly string DownloadDir = Path.Combine(Path.GetTempPath(), "TalkBible-update");
     static readonly Settings Checking = new() { AskedAboutUpdates = true, CheckForUpdates = true };
+    static readonly string SetupSha = Sha(Path.Combine(Downloads, "TalkBible-Setup-1.1.exe"));
 
     static string FindDownloads(string dir) =>
         Directory.Exists(Path.Combine(dir, "stubs", "site", "downloads")) ? Path.Combine(dir, "stubs", "site", "downloads")
             : FindDownloads(Path.GetDirectoryName(dir.TrimEnd('/')));
 
     static string Manifest(string version = "1.1", string url = SetupUrl, string sha = null) =>
-        $$"""{"version": "{{version}}", "url": "{{url}}", "sha256": "{{sha ?? Sha(Path.Combine(Downloads, "TalkBible-Setup-1.1.exe"))}}", "notes": ["Quicker."]}""";
+        $$"""{"version": "{{version}}", "url": "{{url}}", "sha256": "{{sha ?? SetupSha}}", "notes": ["Quicker."]}""";
 
     static string Sha(string file)
     {
@@ -190,13 +191,13 @@ public class UpdateTests
         Assert.Equal(elsewhere, await Refusal(Manifest(url: "http://nordatia.example/downloads/TalkBible-Setup-1.1.exe")));
         Assert.Equal(elsewhere, await Refusal(Manifest(url: "https://downloads.nordatia.example/TalkBible-Setup-1.1.exe")));
         Assert.Equal("The update information has no valid checksum.", await Refusal(Manifest(sha: new string('a', 63))));
-        Assert.Null(await Refusal(Manifest(url: "https://www.nordatia.example/downloads/TalkBible-Setup-1.1.exe", sha: Sha(Path.Combine(Downloads, "TalkBible-Setup-1.1.exe")).ToLowerInvariant())));
+        Assert.Null(await Refusal(Manifest(url: "https://www.nordatia.example/downloads/TalkBible-Setup-1.1.exe", sha: SetupSha.ToLowerInvariant())));
     }
 
     [Fact]
     public async Task TheDownloadReportsProgressAndKeepsAMatchingFile()
     {
-        var info = new UpdateInfo { Version = "1.1", Url = SetupUrl, Sha256 = Sha(Path.Combine(Downloads, "TalkBible-Setup-1.1.exe")) };
+        var info = new UpdateInfo { Version = "1.1", Url = SetupUrl, Sha256 = SetupSha };
         var said = new List<int>();
         var path = await Updater.DownloadAsync(info, new SyncProgress(said.Add), CancellationToken.None);
         Assert.Equal(100, said.Last());
