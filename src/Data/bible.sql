@@ -94,7 +94,7 @@ insert into verses(tr, book, chapter, verse, text) values
 ('KJV',64,1,13,'I had many things to write, but I will not with ink and pen write unto thee:'),
 ('KJV',64,1,14,'But I trust I shall shortly see thee, and we shall speak face to face. Peace be to thee. Our friends salute thee. Greet the friends by name.');
 insert into verses(tr, book, chapter, verse, text) values
-('WEB',1,1,1,'In the beginning, Godcreated the heavens and the earth.'),
+('WEB',1,1,1,'In the beginning, God created the heavens and the earth.'),
 ('WEB',1,1,2,'The earth was formless and empty. Darkness was on the surface of the deep and God’s Spirit was hovering over the surface of the waters.'),
 ('WEB',1,1,3,'God said, “Let there be light,” and there was light.'),
 ('WEB',1,1,4,'God saw the light, and saw that it was good. God divided the light from the darkness.'),

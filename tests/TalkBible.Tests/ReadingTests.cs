@@ -105,7 +105,7 @@ public class ReadingTests
         Press(form, Keys.Control | Keys.T);
         Assert.Equal("Genesis 1:1 in every translation\r\n" +
             "King James Version (KJV): In the beginning God created the heaven and the earth.\r\n" +
-            "World English Bible (WEB): In the beginning, Godcreated the heavens and the earth.", Passage(form));
+            "World English Bible (WEB): In the beginning, God created the heavens and the earth.", Passage(form));
         Assert.Equal("2 translations have Genesis 1:1.", Status(form));
     });
 
