@@ -1,8 +1,18 @@
 #!/usr/bin/env bash
 # Builds TalkBible and its tests, then runs them under Mono on a virtual display with a window
-# manager, in a HOME of their own. The update tests need the stand-in website (stubs/start.sh).
+# manager, in a HOME of their own. The update tests need the stand-in website: it is started here
+# (stubs/start.sh, as root) unless one already answers, and only the one started here is stopped.
 set -euo pipefail
 cd "$(dirname "$0")/TalkBible.Tests"
+manifest=https://nordatia.example/downloads/talkbible-update.json
+if ! curl -sf -o /dev/null "$manifest"; then
+  bash ../../stubs/start.sh > "$(mktemp)" 2>&1 &
+  trap "kill $! 2>/dev/null || true" EXIT
+  for _ in $(seq 120); do
+    curl -sf -o /dev/null "$manifest" && break
+    sleep 1
+  done
+fi
 dotnet build -nologo -v q
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net462/xunit.console.exe"
 export HOME="$(mktemp -d)"
