@@ -131,10 +131,11 @@ public sealed class Bible : IDisposable
 
     /// <summary>
     /// Groups: optional 1-3 or i-iii prefix with an optional ordinal suffix, the book name, the
-    /// chapter, and an optional verse after ':' or '.'. "1 Pet 3:18" gives "1", "Pet", 3, 18.
+    /// chapter, and an optional verse after ':' or '.'. "1 Pet 3:18" gives "1", "Pet", 3, 18. A
+    /// numeral i-iii must end its word, so "Isaiah" keeps its "I".
     /// </summary>
     static readonly Regex RefPattern = new(
-        @"^\s*((?:[123]|i{1,3})(?:st|nd|rd)?\s*)?([a-z][a-z .]*?)\.?\s*(\d+)(?:\s*[:.]\s*(\d+))?\s*$",
+        @"^\s*((?:[123]|i{1,3}\b)(?:st|nd|rd)?\s*)?([a-z][a-z .]*?)\.?\s*(\d+)(?:\s*[:.]\s*(\d+))?\s*$",
         RegexOptions.IgnoreCase);
 
     /// <summary>Parses references like "Psalms 23", "1 Pet 3:18", "Gen1:1" or just "John 3".</summary>

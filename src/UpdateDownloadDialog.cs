@@ -83,7 +83,9 @@ public sealed class UpdateDownloadDialog : Form
             // Setting DialogResult closes the modal dialog and returns from ShowDialog.
             DialogResult = DialogResult.OK;
         }
-        catch (OperationCanceledException)
+        // Only Cancel closes the dialog quietly. A timeout is a TaskCanceledException too, and is
+        // shown below.
+        catch (OperationCanceledException) when (_cts.IsCancellationRequested)
         {
             DialogResult = DialogResult.Cancel;
         }

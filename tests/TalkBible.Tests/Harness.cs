@@ -97,10 +97,10 @@ static class Harness
         f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string
         ?? string.Join("\n", All<Control>(f).Where(c => c is TextBox or Label).Select(c => c.Text));
 
-    /// <summary>Handles messages until done is true, failing after 20 seconds.</summary>
-    public static void Pump(Func<bool> done)
+    /// <summary>Handles messages until done is true, failing after the seconds given.</summary>
+    public static void Pump(Func<bool> done, int seconds = 20)
     {
-        var end = DateTime.Now.AddSeconds(20);
+        var end = DateTime.Now.AddSeconds(seconds);
         while (!done())
         {
             Assert.True(DateTime.Now < end, "timed out");

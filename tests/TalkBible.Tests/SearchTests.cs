@@ -53,10 +53,12 @@ public class SearchTests
         Assert.Null(Bible.ParseReference("KJV", "Ruth 2"));
         Assert.Null(Bible.ParseReference("KJV", "Ru 1"));
         Assert.Null(Bible.ParseReference("KJV", "Wisdom 1"));
+        using var withIsaiah = Adding("insert into books values ('KJV', 23, 'Isaiah'); insert into chapters values ('KJV', 23, 1, 31);");
+        Assert.Equal(("Isaiah", 1, 18), Place("KJV", "Isaiah 1:18", withIsaiah));
     }
 
-    static (string, int, int)? Place(string tr, string text) =>
-        Bible.ParseReference(tr, text) is { } p ? (p.Book.Name, p.Chapter, p.Verse) : null;
+    static (string, int, int)? Place(string tr, string text, Bible bible = null) =>
+        (bible ?? Bible).ParseReference(tr, text) is { } p ? (p.Book.Name, p.Chapter, p.Verse) : null;
 
     [Fact]
     public void SpellingIsCorrectedWithinTheDistanceLimitsAndTiesGoToTheCommonerWord()
@@ -84,18 +86,24 @@ public class SearchTests
     [Fact]
     public void TheDeuterocanonIsOldTestamentOnlyInTheCatholicTranslations()
     {
+        using var bible = Adding("insert into translations values ('DRC', 'Douay-Rheims', '1899', 'Public domain', 3);" +
+            "insert into books values ('DRC', 67, 'Wisdom'), ('DRC', 68, 'Prayer of Manasseh'), ('DRC', 62, '1 John');");
+        Assert.Equal([Testament.New, Testament.Old, Testament.Apocrypha], bible.Books("DRC").Select(b => b.Testament));
+        Assert.Equal(Testament.Apocrypha, bible.FindBook("WEB", "Wisdom").Testament);
+    }
+
+    /// <summary>A copy of the program's Bible with sql run on it.</summary>
+    static Bible Adding(string sql)
+    {
         var copy = Path.GetTempFileName();
         File.Copy(Bible.DefaultPath, copy, true);
         using (var db = new SqliteConnection("Data Source=" + copy))
         {
             db.Open();
             using var add = db.CreateCommand();
-            add.CommandText = "insert into translations values ('DRC', 'Douay-Rheims', '1899', 'Public domain', 3);" +
-                "insert into books values ('DRC', 67, 'Wisdom'), ('DRC', 68, 'Prayer of Manasseh'), ('DRC', 62, '1 John');";
+            add.CommandText = sql;
             add.ExecuteNonQuery();
         }
-        using var bible = new Bible(copy);
-        Assert.Equal([Testament.New, Testament.Old, Testament.Apocrypha], bible.Books("DRC").Select(b => b.Testament));
-        Assert.Equal(Testament.Apocrypha, bible.FindBook("WEB", "Wisdom").Testament);
+        return new Bible(copy);
     }
 }

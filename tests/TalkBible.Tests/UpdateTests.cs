@@ -125,31 +125,32 @@ public class UpdateTests
     });
 
     [Fact]
-    public void TheDownloadIsDeletedOnAWrongChecksumAndCanBeCancelled()
+    public void TheDownloadIsDeletedOnAWrongChecksumAndCanBeCancelledOrTimeOut()
     {
         var seen = new List<string>();
-        Serving(Manifest(sha: new string('0', 64)), () => WithForm(form =>
+        void Install(string json, Action<Form> answer, int seconds = 20) => Serving(json, () => WithForm(form =>
         {
             Menu(form, "Check for updates...");
-            Pump(() => Status(form) == "Update cancelled.");
-        }, answer: f => Answer(f, "Install now"), seen: seen));
+            Pump(() => Status(form) == "Update cancelled.", seconds);
+        }, answer: answer, seen: seen));
+        Install(Manifest(sha: new string('0', 64)), f => Answer(f, "Install now"));
         Assert.Contains(seen, s => s.Contains("didn't match the checksum on the website, so it has been deleted"));
         Assert.Empty(Directory.GetFiles(DownloadDir, "*.exe"));
 
-        // A pipe with no writer holds the website's answer back, so Cancel comes before any byte.
+        // A pipe with no writer holds the website's answer back, so Cancel comes before any byte,
+        // and without Cancel the client's 30-second timeout ends the wait.
         var pipe = Path.Combine(Downloads, "held.exe");
+        var held = Manifest(url: "https://nordatia.example/downloads/held.exe");
         System.Diagnostics.Process.Start("mkfifo", pipe).WaitForExit();
         try
         {
-            Serving(Manifest(url: "https://nordatia.example/downloads/held.exe"), () => WithForm(form =>
-            {
-                Menu(form, "Check for updates...");
-                Pump(() => Status(form) == "Update cancelled.");
-            }, answer: f =>
+            Install(held, f =>
             {
                 if (f is UpdateDownloadDialog) Click(f, "Cancel");
                 else Answer(f, "Install now");
-            }));
+            });
+            Install(held, f => Answer(f, "Install now"), seconds: 40);
+            Assert.Contains(seen, s => s.Contains("Could not download the update:\nThe website took too long to answer."));
         }
         finally
         {
