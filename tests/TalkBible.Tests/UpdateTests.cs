@@ -149,6 +149,7 @@ public class UpdateTests
                 if (f is UpdateDownloadDialog) Click(f, "Cancel");
                 else Answer(f, "Install now");
             });
+            Assert.DoesNotContain(seen, s => s.Contains("took too long"));
             Install(held, f => Answer(f, "Install now"), seconds: 40);
             Assert.Contains(seen, s => s.Contains("Could not download the update:\nThe website took too long to answer."));
         }
