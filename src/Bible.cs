@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Microsoft.Data.Sqlite;
 
 namespace TalkBible;
 
@@ -10,7 +11,7 @@ public sealed class Bible : IDisposable
 {
     public static string DefaultPath => Path.Combine(AppContext.BaseDirectory, "Data", "bible.db");
 
-    readonly Microsoft.Data.Sqlite.SqliteConnection _db;
+    readonly SqliteConnection _db;
 
     /// <summary>Translations present in the library, in the library's order.</summary>
     public List<Translation> Translations { get; } = [];
@@ -21,10 +22,10 @@ public sealed class Bible : IDisposable
     {
         if (!File.Exists(path))
             throw new FileNotFoundException("The Bible text is missing: " + path);
-        _db = new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
+        _db = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = path,
-            Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly,
+            Mode = SqliteOpenMode.ReadOnly,
         }.ToString());
         _db.Open();
         using var q = Query("select code, title, year, license from translations order by sort");
@@ -38,7 +39,7 @@ public sealed class Bible : IDisposable
     /// Arguments bind to $1, $2 and so on in the order given. The caller owns the returned reader
     /// and must dispose it.
     /// </summary>
-    Microsoft.Data.Sqlite.SqliteDataReader Query(string sql, params object[] args)
+    SqliteDataReader Query(string sql, params object[] args)
     {
         var cmd = _db.CreateCommand();
         cmd.CommandText = sql;
@@ -198,7 +199,7 @@ public sealed class Bible : IDisposable
         if (word.Length < 3) return null;
         // Allowed edits: 1 up to four letters, otherwise 2. "shepard" may become "shepherd" at
         // distance 2.
-        int first = word.Length <= 4 ? 1 : 2;
+        int maxDist = word.Length <= 4 ? 1 : 2;
         string best = null;
         int bestDist = 99, bestCount = 0;
         var head = word[..1];
@@ -208,11 +209,11 @@ public sealed class Bible : IDisposable
             var cand = q.GetString(0);
             // Edit distance is at least the length difference, so this skips candidates that
             // cannot qualify.
-            if (Math.Abs(cand.Length - word.Length) > first) continue;
+            if (Math.Abs(cand.Length - word.Length) > maxDist) continue;
             int d = Distance(word, cand);
             int n = q.GetInt32(1);
             // Equal distance goes to the higher count. Equal counts keep the earlier row.
-            if (d > first || !(d < bestDist || (d == bestDist && n > bestCount)))
+            if (d > maxDist || !(d < bestDist || (d == bestDist && n > bestCount)))
                 continue;
             best = cand; bestDist = d; bestCount = n;
         }
@@ -244,7 +245,7 @@ public sealed class Bible : IDisposable
     public SearchResult Search(string tr, string text, string scope)
     {
         var words = new List<string>();
-        var corrected = new List<(string Was, string Word)>();
+        var corrected = new List<(string Wrong, string Right)>();
         // Distinct is applied before correction, so two spellings can correct to the same word.
         foreach (var w in WordPattern.Matches(text.ToLowerInvariant()).Cast<Match>().Select(m => m.Value).Distinct().Take(12))
         {
