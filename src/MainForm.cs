@@ -560,9 +560,9 @@ public sealed class MainForm : Form
         var tr = CurrentTr;
 
         // A place such as "John 3:16" goes straight to the passage.
-        if (_bible.ParseReference(tr.Code, query) is var place && place is not null)
+        if (_bible.ParseReference(tr.Code, query) is { } place)
         {
-            GoTo(tr, place.Value.Book.Name, place.Value.Chapter, place.Value.Verse);
+            GoTo(tr, place.Book.Name, place.Chapter, place.Verse);
             ShowSelected();
             return;
         }

@@ -88,8 +88,7 @@ public static class ScreenReader
             }
 
             // Late-bound through reflection, so no type library is needed at build time.
-            const BindingFlags invoke = BindingFlags.InvokeMethod;
-            _jaws.GetType().InvokeMember("SayString", invoke, null, _jaws,
+            _jaws.GetType().InvokeMember("SayString", BindingFlags.InvokeMethod, null, _jaws,
                 new object[] { text, interrupt });
             return true;
         }
