@@ -50,7 +50,7 @@ public sealed class UpdateAvailableDialog : Form
             Margin = new Padding(3, 0, 3, 10),
         };
 
-        var heading = new Label
+        var body = new Label
         {
             Text = $"TalkBible {info.DisplayVersion} is available{mb}. " +
                    $"You have version {Updater.CurrentDisplay}.\n\n" +
@@ -99,7 +99,7 @@ public sealed class UpdateAvailableDialog : Form
         stack.Controls.AddRange(new Control[]
         {
             headline,
-            heading,
+            body,
             new Label { Text = "&What's new:", AutoSize = true, Margin = new Padding(3, 12, 3, 0) },
             notes,
             buttons,
@@ -114,7 +114,7 @@ public sealed class UpdateAvailableDialog : Form
             // Speaks the headline and the body up to the first line break, ending with "You have
             // version ...". The rest is read from the dialog.
             ScreenReader.Speak(this,
-                headlineText + " " + heading.Text.Split('\n')[0],
+                headlineText + " " + body.Text.Split('\n')[0],
                 interrupt: true);
         };
     }
